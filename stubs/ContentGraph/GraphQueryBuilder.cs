@@ -46,7 +46,7 @@ namespace EPiServer.ContentGraph.Api.Querying
         {
             using var request = new HttpRequestMessage(HttpMethod.Post, _options.GatewayAddress)
             {
-                Content = new StringContent(_body ?? BuildQueries()._body, Encoding.UTF8, "application/json")
+                Content = new StringContent(_body, Encoding.UTF8, "application/json")
             };
             request.Headers.TryAddWithoutValidation("X-Single-Key", _options.SingleKey);
             using var response = await _httpClientFactory.CreateClient().SendAsync(request);

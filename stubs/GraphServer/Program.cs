@@ -51,8 +51,8 @@ public static class GraphServer
                 || (anyOf != null && anyOf.Contains(text, StringComparer.OrdinalIgnoreCase))))
             .ToList();
 
-        var fields = query["fields"]?.AsArray().Select(field => ((string)field).Split('.')).ToList() ?? new List<string[]>();
-        var items = matches.Take((int?)query["limit"] ?? matches.Count).Select(record =>
+        var fields = query["fields"].AsArray().Select(field => ((string)field).Split('.')).ToList();
+        var items = matches.Take((int)query["limit"]).Select(record =>
         {
             var item = new JsonObject();
             fields.ForEach(path => Copy(record, item, path, 0));

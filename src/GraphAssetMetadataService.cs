@@ -283,9 +283,7 @@ namespace EPiServer.Cms.WelcomeIntegration.Graph
                 return null;
 
             var (asset, rendition) = SelectAsset(assetsHits, id);
-            var result = ParseAssetMetadata(asset, rendition);
-
-            return result;
+            return ParseAssetMetadata(asset, rendition);
         }
 
         /// <summary>
@@ -314,7 +312,7 @@ namespace EPiServer.Cms.WelcomeIntegration.Graph
                 .ToQuery()
                 .BuildQueries();
             // Failures of any kind come back as an empty sequence, never as an exception.
-            return await this.ExecuteAssetQuery<PublicImageAsset>(query, filterOperator, limit);
+            return await ExecuteAssetQuery<PublicImageAsset>(query, filterOperator, limit);
         }
 
         /// <summary>
@@ -338,7 +336,7 @@ namespace EPiServer.Cms.WelcomeIntegration.Graph
                 .Total() // Required workaround for bug in ContentGraph-Client.
                 .ToQuery()
                 .BuildQueries();
-            return await this.ExecuteAssetQuery<PublicVideoAsset>(query, filterOperator, limit);
+            return await ExecuteAssetQuery<PublicVideoAsset>(query, filterOperator, limit);
         }
 
         /// <summary>
@@ -359,7 +357,7 @@ namespace EPiServer.Cms.WelcomeIntegration.Graph
                 .Total() // Required workaround for bug in ContentGraph-Client.
                 .ToQuery()
                 .BuildQueries();
-            return await this.ExecuteAssetQuery<PublicRawFileAsset>(query, filterOperator, limit);
+            return await ExecuteAssetQuery<PublicRawFileAsset>(query, filterOperator, limit);
         }
 
         /// <summary>
